@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using Microsoft.Data.Sqlite;
+using NeuroTrac.Helpers.DatabaseEncryptionAnalyzer;
 using Xunit;
 
 namespace NeuroTrac.Tests
@@ -49,6 +50,7 @@ namespace NeuroTrac.Tests
             Assert.Equal("disconnected " + address, disconnected);
 
             Assert.True(File.Exists(DatabaseHelper.DatabaseFile));
+            Assert.Equal(DatabaseStatus.NoMigrationNeeded, DatabaseEncryptionAnalyzer.AnalyzeDatabase(DatabaseHelper.DatabaseFile, SecureConfigurationManager.LEGACY_DATABASE_PASSWORD).Status);
             server.Stop();
             server.Start(port);
             server.Stop();
@@ -68,6 +70,18 @@ namespace NeuroTrac.Tests
 
             Assert.True(error.IsPasswordRelated);
             Assert.Throws<SocketException>(() => new TcpClient().Connect(IPAddress.Loopback, port));
+        }
+
+        [Fact]
+        public void Start_OnALegacyDatabase_OpensItWithTheLegacyPassword()
+        {
+            UseNewDatabaseAndKey();
+            using (var connection = DatabaseHelper.OpenConnection(DatabaseHelper.DatabaseFile, SecureConfigurationManager.LEGACY_DATABASE_PASSWORD, legacy: true))
+                new SqliteCommand("CREATE TABLE Patients (Name TEXT)", connection).ExecuteNonQuery();
+            var server = new Server();
+
+            server.Start(FreePort());
+            server.Stop();
         }
     }
 }

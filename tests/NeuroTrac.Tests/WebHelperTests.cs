@@ -40,7 +40,7 @@ namespace NeuroTrac.Tests
         }
 
         [Fact]
-        public async Task HttpGetAsync_GivesTheBody_OrTheFailure()
+        public async Task HttpGetAsync_GivesTheBodyOrTheFailure_AndNothingOnceCancelled()
         {
             var body = new TaskCompletionSource<string>();
             WebHelper.HttpGetAsync(url + "b", body.SetResult, body.SetException);
@@ -49,6 +49,11 @@ namespace NeuroTrac.Tests
             var missing = new TaskCompletionSource<string>();
             WebHelper.HttpGetAsync(url + "missing", missing.SetResult, missing.SetException);
             await Assert.ThrowsAnyAsync<Exception>(() => missing.Task);
+
+            bool called = false;
+            WebHelper.HttpGetAsync(url + "b", _ => called = true, _ => called = true).Dispose();
+            await Task.Delay(500);
+            Assert.False(called);
         }
 
         [Fact]
