@@ -28,15 +28,21 @@ namespace NeuroTracServer
         protected override void OnStartup(StartupEventArgs e)
         {
             base.OnStartup(e);
-            Directory.CreateDirectory(DataPath);
-            Config = Config.Load(Path.Combine(DataPath, "Config.json"));
-            DatabaseHelper.DatabaseFile = DatabaseFile;
-            TranslationManager.Instance.CurrentLanguage = new CultureInfo(Config.Language);
-            if (e.Args.Contains("--service"))
-                ServiceBase.Run(new ServerService());
-            else
-                Show.Window(new MainViewModel());
-            Shutdown();
+            try
+            {
+                Directory.CreateDirectory(DataPath);
+                Config = Config.Load(Path.Combine(DataPath, "Config.json"));
+                DatabaseHelper.DatabaseFile = DatabaseFile;
+                TranslationManager.Instance.CurrentLanguage = new CultureInfo(Config.Language);
+                if (e.Args.Contains("--service"))
+                    ServiceBase.Run(new ServerService());
+                else
+                    Show.Window(new MainViewModel());
+            }
+            finally
+            {
+                Shutdown();
+            }
         }
 
         private class ServerService : ServiceBase
