@@ -8,6 +8,7 @@ using NeuroTrac;
 using NeuroTrac.Common;
 using NeuroTrac.Framework;
 using NeuroTrac.Localization;
+using NeuroTracServer.Helpers;
 using Newtonsoft.Json;
 
 namespace NeuroTracServer.ViewModels
@@ -54,6 +55,12 @@ namespace NeuroTracServer.ViewModels
 
 		private void HandleSuccess()
         {
+            // Only an installer with a valid signature is run, so a changed download is refused.
+            if (!SignatureHelper.IsTrusted(msiPath))
+            {
+                HandleError(new InvalidDataException("UpdateNotSigned"));
+                return;
+            }
             Process.Start(msiPath);
             FrameworkApplication.IsRestarting = true;
             Application.Current.Shutdown();

@@ -524,12 +524,12 @@ namespace NeuroTracServer.ViewModels
 			if (!NeuroTrac.Framework.Show.Confirmation("MigrateOldDatabaseFormatConfirmation"))
 				return;
 
+			// Save was started state
+			bool wasStarted = IsStarted;
+
 			try
 			{
 				NeuroTrac.Framework.Show.Notice("MigrateOldDatabaseFormatInProgress");
-
-				// Save was started state
-				bool wasStarted = IsStarted;
 
 				// Stop application or server
 				if (wasStarted)
@@ -628,8 +628,8 @@ namespace NeuroTracServer.ViewModels
 			catch (Exception ex)
 			{
 				NeuroTrac.Framework.Show.Error("MigrateOldDatabaseFormatError", ex.Message);
-				// Try to restart in case of error
-				if (!IsServiceInstalled)
+				// Try to restart in case of error, if it was running before
+				if (wasStarted && !IsServiceInstalled)
 				{
 					try { Start(); } catch { }
 				}

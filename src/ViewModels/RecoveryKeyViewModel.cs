@@ -207,6 +207,8 @@ namespace NeuroTracServer.ViewModels
 
                 if (!NeuroTrac.SecureConfigurationManager.IsInitialized())
                 {
+                    HasValidMasterKey = false;
+                    StatusMessage = NeuroTrac.Localization.Translate.String("MasterKeyNotInitialized") ?? "Master Key is not initialized. Initialize the application first.";
                     NeuroTrac.Framework.Show.Warning("MasterKeyNotInitialized");
                     return;
                 }
