@@ -54,10 +54,8 @@ namespace NeuroTracServer.Converters
 		public override object ProvideValue(IServiceProvider serviceProvider)
 		{
 			var typeface = new Typeface(new FontFamily(FontFamily), FontStyles.Normal, FontWeight, FontStretches.Normal);
-			var formetted = new FormattedText(Text, System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight, typeface, FontSize, Brushes.Black, 1);
-			var geometry = formetted.BuildGeometry(new Point(0, 0));
-
-			return geometry;
+			var formattedText = new FormattedText(Text, System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight, typeface, FontSize, Brushes.Black, 1);
+			return formattedText.BuildGeometry(new Point(0, 0));
 		}
 
 		#endregion

@@ -125,8 +125,7 @@ namespace NeuroTracServer.Views
                 if (pin != confirmPin)
                 {
                     // Show error message inside the dialog
-                    var pinsDoNotMatchMsg = NeuroTrac.Localization.Translate.String("PINsDoNotMatch") ?? "PINs do not match. Please try again.";
-                    ErrorMessage.Text = pinsDoNotMatchMsg;
+                    ErrorMessage.Text = NeuroTrac.Localization.Translate.String("PINsDoNotMatch") ?? "PINs do not match. Please try again.";
                     ErrorMessage.Visibility = Visibility.Visible;
                     return;
                 }
